@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.Swagger;
 using Sign.Api.Config;
 using System;
@@ -30,24 +31,24 @@ namespace Sign.Api
         // This method gets called by the runtime. Use this method to add services to the container.
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddAutoMapper();
+            services.AddAutoMapper(typeof(Startup));
             services.AddCors();
-            services.AddMvc().SetCompatibilityVersion(CompatibilityVersion.Version_2_1);
+            services.AddMvc(options => options.EnableEndpointRouting = false).SetCompatibilityVersion(CompatibilityVersion.Version_2_1);
 
             services.Configure<Configuration>(Configuration.GetSection(nameof(Config.Configuration)));
 
             services.AddSwaggerGen(c =>
             {
-                c.TagActionsBy(api => api.RelativePath.Split("/")[1]);
-                c.SwaggerDoc("v1", new Info
+                c.TagActionsBy(api => new[] { api.RelativePath.Split("/")[1] });
+                c.SwaggerDoc("v1", new OpenApiInfo
                 {
                     Title = "Qualified Sign API",
                     Version = "v1",
-                    Contact = new Contact
+                    Contact = new OpenApiContact
                     {
                         Name = "Example Vendor sp. z o.o.",
                         Email = "info@vendor.example",
-                        Url = "https://vendor.example/"
+                        Url = new Uri("https://vendor.example/")
                     },
                     Description = "Web API created for Qualified Sign dll"
                 });
@@ -75,7 +76,7 @@ namespace Sign.Api
             });
 
             app.UseCors(builder => builder
-                .AllowAnyOrigin()
+                .SetIsOriginAllowed(origin => true)
                 .AllowAnyMethod()
                 .AllowAnyHeader()
                 .AllowCredentials());

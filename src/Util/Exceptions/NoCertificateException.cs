@@ -1,0 +1,8 @@
+using System;
+
+namespace Sign.Util.Exceptions
+{
+    public class NoCertificateException : Exception
+    {
+    }
+}
