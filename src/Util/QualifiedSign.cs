@@ -54,23 +54,11 @@ namespace Sign.Util
             return document;
         }
 
-        public bool VerifyXml(XmlDocument document)
-        {
-            var signature = GetSignature(document);
-            if (signature == null)
-                return false;
-
-            var signedXml = new SignedXml(document);
-            signedXml.LoadXml(signature);
-
-            return signedXml.CheckSignature();
-        }
+        public bool VerifyXml(XmlDocument document) => LoadSignature(document)?.CheckSignature() ?? false;
 
         public X509Certificate2 GetCertificateFromXml(XmlDocument document)
         {
-            var signature = GetSignature(document) ?? throw new NoValidXmlException("Document is not signed");
-            var signedXml = new SignedXml(document);
-            signedXml.LoadXml(signature);
+            var signedXml = LoadSignature(document) ?? throw new NoValidXmlException("Document is not signed");
 
             return signedXml.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(d => d.Certificates.OfType<X509Certificate2>()).FirstOrDefault()
                 ?? throw new NoValidXmlException("Signature holds no certificate");
@@ -137,8 +125,16 @@ namespace Sign.Util
             }
         }
 
-        private static XmlElement GetSignature(XmlDocument document) =>
-            document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).OfType<XmlElement>().FirstOrDefault();
+        private static SignedXml LoadSignature(XmlDocument document)
+        {
+            var signature = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).OfType<XmlElement>().FirstOrDefault();
+            if (signature == null)
+                return null;
+
+            var signedXml = new SignedXml(document);
+            signedXml.LoadXml(signature);
+            return signedXml;
+        }
 
         private static void AddQualifyingProperties(SignedXml signedXml, X509Certificate2 certificate)
         {
