@@ -8,7 +8,7 @@ namespace Sign.Api
         public static void Main(string[] args)
         {
             CreateWebHostBuilder(args)
-                .UseUrls("http://localhost:28152;http://*:28154;")
+                .UseUrls("http://localhost:28152;http://localhost:28154;")
                 .Build()
                 .Run();
         }

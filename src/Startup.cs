@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.Swagger;
 using Sign.Api.Config;
@@ -61,7 +62,7 @@ namespace Sign.Api
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
-        public void Configure(IApplicationBuilder app, IHostingEnvironment env)
+        public void Configure(IApplicationBuilder app, IHostingEnvironment env, IOptions<Configuration> config)
         {
             if (env.IsDevelopment())
             {
@@ -76,7 +77,7 @@ namespace Sign.Api
             });
 
             app.UseCors(builder => builder
-                .SetIsOriginAllowed(origin => true)
+                .WithOrigins(config.Value.AllowedOrigins)
                 .AllowAnyMethod()
                 .AllowAnyHeader()
                 .AllowCredentials());

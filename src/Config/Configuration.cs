@@ -5,5 +5,7 @@ namespace Sign.Api.Config
         public int SignStandard { get; set; }
 
         public bool OnlyProtectedCertificate { get; set; }
+
+        public string[] AllowedOrigins { get; set; } = new string[0];
     }
 }

@@ -220,6 +220,10 @@ namespace Sign.Api.Controllers
 
                 return Ok(signedDocument);
             }
+            catch (FormatException)
+            {
+                return BadRequest("Pdf object is not base64");
+            }
             catch (NoCertificateException)
             {
                 return BadRequest("Can't found certificate");

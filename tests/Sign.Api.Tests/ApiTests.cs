@@ -57,7 +57,7 @@ namespace Sign.Api.Tests
         }
 
         [Fact]
-        public async Task Certificates_ListsTheStore_AndOnlyProtectedLeavesOutExportableKeys()
+        public async Task Certificates_ListsTheStore_OnlyProtectedLeavesOutExportableKeys_AndForeignPagesDontRead()
         {
             var listed = await Client().GetFromJsonAsync<Certificate[]>("api/Certificates");
             var mine = Assert.Single(listed, c => c.Subject == Certificate.Subject);
@@ -66,6 +66,12 @@ namespace Sign.Api.Tests
 
             var protectedOnly = await Client(onlyProtectedCertificate: true).GetFromJsonAsync<Certificate[]>("api/Certificates");
             Assert.DoesNotContain(protectedOnly, c => c.Subject == Certificate.Subject);
+
+            foreach (var origin in new[] { "http://localhost", "https://other.example" })
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "api/Certificates") { Headers = { { "Origin", origin } } };
+                Assert.Equal(origin == "http://localhost", (await Client().SendAsync(request)).Headers.Contains("Access-Control-Allow-Origin"));
+            }
         }
 
         [Theory]
