@@ -20,11 +20,11 @@ namespace Sign.Api
         {
             Configuration = configuration;
 
-            var _configurationBuilder = new ConfigurationBuilder()
+            var configurationBuilder = new ConfigurationBuilder()
                 .SetBasePath(env.ContentRootPath)
                 .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true);
 
-            Configuration = _configurationBuilder.Build();
+            Configuration = configurationBuilder.Build();
         }
 
         public IConfiguration Configuration { get; }

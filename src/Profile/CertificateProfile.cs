@@ -9,7 +9,7 @@ namespace Sign.Api.Profile
         public CertificateProfile()
         {
             CreateMap<X509Certificate2, Certificate>()
-                .ForMember(s => s.Expired, src => src.MapFrom(r => r.NotAfter));
+                .ForMember(dest => dest.Expired, opt => opt.MapFrom(src => src.NotAfter));
         }
     }
 }
