@@ -112,9 +112,8 @@ namespace Sign.Api.Controllers
             try
             {
                 var certificate = _qualifiedSign.GetCertificateFromXml(xmlDocument);
-                var mapper = _mapper.Map<Certificate>(certificate);
 
-                return Ok(mapper);
+                return Ok(_mapper.Map<Certificate>(certificate));
             }
             catch (NoValidXmlException e)
             {
