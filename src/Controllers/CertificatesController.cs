@@ -17,11 +17,11 @@ namespace Sign.Api.Controllers
     [ApiController]
     public class CertificatesController : ControllerBase
     {
-        private readonly IOptions<Sign.Api.Config.Configuration> _config;
+        private readonly IOptions<Configuration> _config;
         private readonly IMapper _mapper;
         private readonly QualifiedSign _qualifiedSign;
 
-        public CertificatesController(IOptions<Sign.Api.Config.Configuration> config, IMapper mapper)
+        public CertificatesController(IOptions<Configuration> config, IMapper mapper)
         {
             _config = config;
             _mapper = mapper;
@@ -168,7 +168,7 @@ namespace Sign.Api.Controllers
 
             try
             {
-                var signedDocument = _qualifiedSign.SignXml(xmlDocument, document.CertificateSubject, (Sign.Util.QualifiedSign.SignStandard) _config.Value.SignStandard);
+                var signedDocument = _qualifiedSign.SignXml(xmlDocument, document.CertificateSubject, (QualifiedSign.SignStandard) _config.Value.SignStandard);
 
                 return signedDocument.OuterXml;
             }
